@@ -1,0 +1,15 @@
+using CounterStrikeSharp.API;
+using System.Collections.Concurrent;
+using CounterStrikeSharp.API.Core;
+
+namespace PelbeNex;
+
+/// <summary>
+/// Unassigned fields and default(PlayerStatus) read as Connected, the zero value.
+/// </summary>
+public enum PlayerStatus
+{
+    Connected,
+    NotConnected,
+    NotLinked,
+}

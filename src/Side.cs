@@ -1,0 +1,14 @@
+using CounterStrikeSharp.API;
+using CounterStrikeSharp.API.Core;
+using System.Collections.Concurrent;
+
+namespace PelbeNex;
+
+public enum Side
+{
+    /// <summary>
+    /// CT becomes 3; keep these equal to the game's team numbers.
+    /// </summary>
+    T = 2,
+    CT,
+}
