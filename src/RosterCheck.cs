@@ -54,7 +54,7 @@ public static class RosterCheck
                 // the connected snapshot.
                 var status = steamId is null
                     ? PlayerStatus.NotLinked
-                    : connected.Contains(steamId.Value) ? PlayerStatus.Connected : PlayerStatus.Disconnected;
+                    : connected.Contains(steamId.Value) ? PlayerStatus.Connected : PlayerStatus.NotConnected;
                 // Duplicates are not merged; a player listed twice yields two entries.
                 result.Add(new RosterEntry(slot, side.Name, player.DiscordUserId, steamId, status));
             }

@@ -94,7 +94,7 @@ public sealed class StatsCollector
             return null;
         // A player on neither team — spectator, or still in the join flow — is in no
         // roster slot.
-        if (p.Team != (int)Side.Ct && p.Team != (int)Side.T)
+        if (p.Team != (int)Side.CT && p.Team != (int)Side.T)
             return null;
         // Slot is team-relative: 1 for whichever side is Participant 1, else 2.
         var slot = p.Team == (int)participant1Side ? 1 : 2;
