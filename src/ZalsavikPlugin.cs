@@ -4,6 +4,7 @@ using CounterStrikeSharp.API.Core.Attributes;
 using CounterStrikeSharp.API.Core.Attributes.Registration;
 using CounterStrikeSharp.API.Modules.Admin;
 using CounterStrikeSharp.API.Modules.Commands;
+using CounterStrikeSharp.API.Modules.Cvars;
 using CounterStrikeSharp.API.Modules.Utils;
 using Microsoft.Extensions.Logging;
 
@@ -532,6 +533,28 @@ public partial class ZalsavikPlugin : BasePlugin, IPluginConfig<ZalsavikConfig>
         var (ctName, tName) = participant1Start == Side.CT ? (name1, name2) : (name2, name1);
         Server.ExecuteCommand($"mp_teamname_1 \"{ctName}\"");
         Server.ExecuteCommand($"mp_teamname_2 \"{tName}\"");
+    }
+
+    /// <summary>
+    /// Applies the match's map as MapPlanner decides. Runs on the game thread, as every caller
+    /// arranges, because it reads the current map and game mode and may change the level.
+    /// </summary>
+    private void ApplyMap(CommandInfo? command, MatchRef match, bool changeMap)
+    {
+        var plan = MapPlanner.Plan(match.Match, Server.MapName, ConVar.Find("game_mode")?.GetPrimitiveValue<int>(), Server.IsMapValid);
+        var text = plan switch
+        {
+            MapAction.Keep { Reason: "already" } => _messages.Get("map_current", Server.MapName),
+            MapAction.Invalid invalid => _messages.Get("map_invalid", invalid.Map, Server.MapName),
+            MapAction.Change change when !changeMap => _messages.Get("map_hint", change.Map),
+            MapAction.Change change => _messages.Get("map_changing", change.Map, change.Mode?.Id ?? "-"),
+            // No map on the match: the server stays where it is and nothing is said.
+            _ => null,
+        };
+        if (text == null) return;
+        // The admin who asked gets the answer; changes nobody typed are told to everyone.
+        if (command != null) Reply(command, text); else Broadcast(text);
+        if (changeMap && plan is MapAction.Change go) Server.ExecuteCommand(MapPlanner.Command(go));
     }
 
     private static List<ulong> ConnectedSteamIds() =>
