@@ -188,6 +188,7 @@ public partial class ZalsavikPlugin : BasePlugin, IPluginConfig<ZalsavikConfig>
         catch (ApiException ex)
         {
             Broadcast(_messages.Get("api_error", ex.Message));
+            Broadcast(_messages.Get("series_retry"));
         }
     }
 
