@@ -4,7 +4,7 @@
 # server ends.
 set -euo pipefail
 cd "$(dirname "$0")/.."
-dotnet build --nologo -v q "-clp:NoSummary;ErrorsOnly"
+out=$(dotnet build --nologo -v q 2>&1) || { echo "$out"; exit 1; }
 rm -f example/state.json
 dotnet stubs/TournamentApi/bin/Debug/net10.0/TournamentApi.dll --urls http://127.0.0.1:5080 \
   --key example-key --state example/state.json --Logging:LogLevel:Default=Warning &

@@ -36,7 +36,7 @@ public interface IPluginConfig<T> where T : BasePluginConfig, new()
 
 public class BasePluginConfig { }
 
-public enum HookResult { Continue, Stop }
+public enum HookResult { Continue }
 
 public sealed class GameEventInfo { }
 
