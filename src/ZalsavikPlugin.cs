@@ -249,8 +249,9 @@ public partial class ZalsavikPlugin : BasePlugin, IPluginConfig<ZalsavikConfig>
                 {
                     Broadcast(_messages.Get("match_ended_confirm", Session.Bound?.Match.Name1 ?? "?", decision.Score1, decision.Score2, Session.Bound?.Match.Name2 ?? "?"));
                     // Without auto-report in a series, totals are still accumulated so later maps
-                    // include this one.
-                    _ = Task.Run(() => PushStatsAsync(bound, series ? SeriesTotals.Accumulate(_seriesTotals, mapLines) : mapLines));
+                    // include this one, here on the game thread like the auto-report branch.
+                    var pushed = series ? SeriesTotals.Accumulate(_seriesTotals, mapLines) : mapLines;
+                    _ = Task.Run(() => PushStatsAsync(bound, pushed));
                 }
                 break;
         }
@@ -431,11 +432,11 @@ public partial class ZalsavikPlugin : BasePlugin, IPluginConfig<ZalsavikConfig>
 
         var match = hits[0];
         Session.Bind(match);
-        // The stat reset is deferred to the game thread. The series totals are plain plugin state
-        // and are cleared directly.
+        // The stat reset and the series totals' clear are deferred to the game thread, where the
+        // map end adds to both, since this runs on a background task after an await.
         Server.NextFrame(() => _stats.Reset());
         
-        _seriesTotals.Clear(); // Nowy mecz = czyste konto statystyk
+        Server.NextFrame(() => _seriesTotals.Clear()); // Nowy mecz = czyste konto statystyk
 
         var start = Config.StartSide;
         var side = start == Side.CT ? "CT" : "T";
