@@ -472,17 +472,17 @@ public partial class ZalsavikPlugin : BasePlugin, IPluginConfig<ZalsavikConfig>
     // Co 15 s, najdłużej 30 min, sprawdza, czy veto się zakończyło i wybrano mapę.
     private async Task WaitForVetoAsync(MatchRef match)
     {
-        try
+        const int pollSeconds = 15;
+        // 30 minutes at 15 s per poll gives 120 attempts. After that, polling stops silently.
+        const int maxAttempts = (30 * 60) / pollSeconds;
+        for (var attempt = 0; attempt < maxAttempts; attempt++)
         {
-            const int pollSeconds = 15;
-            // 30 minutes at 15 s per poll gives 120 attempts. After that, polling stops silently.
-            const int maxAttempts = (30 * 60) / pollSeconds;
-            for (var attempt = 0; attempt < maxAttempts; attempt++)
-            {
-                await Task.Delay(TimeSpan.FromSeconds(pollSeconds));
-                // Stops when the server was unbound or bound to another match in the meantime.
-                if (Session.Bound?.Match.Id != match.Match.Id) return; // mecz odpięty albo zmieniony
+            await Task.Delay(TimeSpan.FromSeconds(pollSeconds));
+            // Stops when the server was unbound or bound to another match in the meantime.
+            if (Session.Bound?.Match.Id != match.Match.Id) return; // mecz odpięty albo zmieniony
 
+            try
+            {
                 var fresh = await Session.RefreshBoundAsync();
                 // Only a refreshed match whose veto has finished ends the wait. A null refresh
                 // just continues polling.
@@ -493,10 +493,12 @@ public partial class ZalsavikPlugin : BasePlugin, IPluginConfig<ZalsavikConfig>
                     return;
                 }
             }
-        }
-        catch (ApiException ex)
-        {
-            Logger.LogWarning("[ZALSAVIK] nie udało się sprawdzić veto: {Message}", ex.Message);
+            catch (ApiException ex)
+            {
+                // A failed poll is logged and the next one tries again, so one API outage does not
+                // leave the server waiting for good.
+                Logger.LogWarning("[ZALSAVIK] nie udało się sprawdzić veto: {Message}", ex.Message);
+            }
         }
     }
 
