@@ -58,11 +58,14 @@ public sealed class Game : IDisposable
 
     public void Send(string line) => _server.Handle(line);
 
-    /// <summary>Runs the game thread until the output shows the text.</summary>
+    /// <summary>
+    /// Runs the game thread until the output shows the text. Lines the game thread printed together
+    /// are also found with log lines between them, since the logger writes from a thread of its own.
+    /// </summary>
     public void WaitFor(string text, int seconds = 5)
     {
         var end = DateTime.UtcNow.AddSeconds(seconds);
-        while (!Output.Contains(text))
+        while (!Output.Contains(text) && !string.Join('\n', Output.Split('\n').Where(line => !line.StartsWith("info: "))).Contains(text))
         {
             Assert.True(DateTime.UtcNow < end, $"not shown within {seconds} s: {text}\n--- output ---\n{Output}");
             ExampleServer.RunFor(TimeSpan.FromMilliseconds(50));
