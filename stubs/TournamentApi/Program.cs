@@ -1,5 +1,5 @@
 // Replacement for the tournament platform's HTTP API, which is not reachable from here: the paths,
-// bodies and answers that ApiClient (src/Ui.cs) uses, served on 127.0.0.1 only. Its state lives in
+// bodies and answers that ApiClient (src/ApiClient.cs) uses, served on 127.0.0.1 only. Its state lives in
 // a JSON file that a person may edit to play what the platform's website does (finish a veto, put
 // a match back to ready).
 //   dotnet run --project stubs/TournamentApi -- --urls http://127.0.0.1:PORT --key KEY --state PATH
