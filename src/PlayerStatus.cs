@@ -1,7 +1,3 @@
-using CounterStrikeSharp.API;
-using System.Collections.Concurrent;
-using CounterStrikeSharp.API.Core;
-
 namespace PelbeNex;
 
 /// <summary>

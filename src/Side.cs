@@ -1,7 +1,3 @@
-using CounterStrikeSharp.API;
-using CounterStrikeSharp.API.Core;
-using System.Collections.Concurrent;
-
 namespace PelbeNex;
 
 public enum Side

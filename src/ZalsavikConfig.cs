@@ -1,12 +1,5 @@
-using System;
-using System.Text.Json;
 using System.Text.Json.Serialization;
-using CounterStrikeSharp.API;
 using CounterStrikeSharp.API.Core;
-using CounterStrikeSharp.API.Modules.Admin;
-using CounterStrikeSharp.API.Modules.Commands;
-using CounterStrikeSharp.API.Modules.Utils;
-using Microsoft.Extensions.Logging;
 
 namespace PelbeNex;
 
