@@ -53,9 +53,7 @@ public sealed class MatchSession
         return result;
     }
 
-    public Task<int> TournamentCountAsync() => CountAsync();
-
-    private async Task<int> CountAsync() => (await client().ListTournamentsAsync()).Count;
+    public async Task<int> TournamentCountAsync() => (await client().ListTournamentsAsync()).Count;
 
     /// <summary>
     /// Binds the server to one match: results go there from now on and the round counting restarts.

@@ -63,8 +63,6 @@ public sealed class ZalsavikConfig : BasePluginConfig
     [JsonPropertyName("WarnUnexpectedPlayers")]
     public bool WarnUnexpectedPlayers { get; set; } = true;
 
-    public ZalsavikConfig() : base() { }
-
     /// <summary>
     /// A blank key or one still equal to the placeholder (after trimming) counts as not configured.
     /// </summary>

@@ -161,7 +161,6 @@ public partial class ZalsavikPlugin : BasePlugin, IPluginConfig<ZalsavikConfig>
             _pendingMapResult = (score1, score2);
             var result = await Session.ReportMapAsync(score1, score2);
             _pendingMapResult = null;
-            _ = Session.Bound;
             if (result.SeriesOver)
             {
                 Broadcast(_messages.Get("series_over", result.Wins1, result.Wins2));
@@ -235,19 +234,18 @@ public partial class ZalsavikPlugin : BasePlugin, IPluginConfig<ZalsavikConfig>
                     break;
                 }
 
-                var decision = r;
                 if (Config.AutoReport && Config.KeyConfigured)
                 {
-                    Broadcast(_messages.Get("match_ended_auto", Session.Bound?.Match.Name1 ?? "?", decision.Score1, decision.Score2, Session.Bound?.Match.Name2 ?? "?"));
+                    Broadcast(_messages.Get("match_ended_auto", Session.Bound?.Match.Name1 ?? "?", r.Score1, r.Score2, Session.Bound?.Match.Name2 ?? "?"));
                     _ = Task.Run(async () =>
                     {
                         await PushStatsAsync(bound, mapLines);
-                        await SendAsync(decision.Score1, decision.Score2, command: null);
+                        await SendAsync(r.Score1, r.Score2, command: null);
                     });
                 }
                 else
                 {
-                    Broadcast(_messages.Get("match_ended_confirm", Session.Bound?.Match.Name1 ?? "?", decision.Score1, decision.Score2, Session.Bound?.Match.Name2 ?? "?"));
+                    Broadcast(_messages.Get("match_ended_confirm", Session.Bound?.Match.Name1 ?? "?", r.Score1, r.Score2, Session.Bound?.Match.Name2 ?? "?"));
                     // Without auto-report in a series, totals are still accumulated so later maps
                     // include this one, here on the game thread like the auto-report branch.
                     var pushed = series ? SeriesTotals.Accumulate(_seriesTotals, mapLines) : mapLines;
