@@ -11,8 +11,8 @@ public sealed class MatchSession
     /// Factories instead of instances, so each call picks up the current client and starting side,
     /// for example after the configuration is reloaded.
     /// </summary>
-    private readonly Func<ApiClient> client;
-    private readonly Func<Side> participant1Start;
+    private readonly Func<ApiClient> _client;
+    private readonly Func<Side> _participant1Start;
     /// <summary>
     /// Guards _bound, _tracker and _autoStarted. Game events and awaited API calls can reach the
     /// session from different threads.
@@ -29,8 +29,8 @@ public sealed class MatchSession
 
     public MatchSession(Func<ApiClient> client, Func<Side> participant1Start)
     {
-        this.client = client;
-        this.participant1Start = participant1Start;
+        _client = client;
+        _participant1Start = participant1Start;
     }
 
     public MatchRef? Bound { get { lock (_gate) { return _bound; } } }
@@ -39,7 +39,7 @@ public sealed class MatchSession
     /// <summary>Ready matches across every tournament.</summary>
     public async Task<List<MatchRef>> ReadyMatchesAsync()
     {
-        ApiClient api = client();
+        ApiClient api = _client();
         var result = new List<MatchRef>();
         // One request per tournament plus one per listing, so the cost grows with the number of
         // running tournaments.
@@ -53,7 +53,7 @@ public sealed class MatchSession
         return result;
     }
 
-    public async Task<int> TournamentCountAsync() => (await client().ListTournamentsAsync()).Count;
+    public async Task<int> TournamentCountAsync() => (await _client().ListTournamentsAsync()).Count;
 
     /// <summary>
     /// Binds the server to one match: results go there from now on and the round counting restarts.
@@ -65,7 +65,7 @@ public sealed class MatchSession
             _bound = match;
             // The starting side is read at bind time, so a later configuration change takes effect
             // only on the next bind.
-            _tracker = new MatchTracker(participant1Start());
+            _tracker = new MatchTracker(_participant1Start());
             _autoStarted = false;
         }
     }
@@ -79,7 +79,7 @@ public sealed class MatchSession
         {
             return;
         }
-        await client().PutServerAsync(match.Match.Id, address, password);
+        await _client().PutServerAsync(match.Match.Id, address, password);
     }
 
     /// <summary>
@@ -93,7 +93,7 @@ public sealed class MatchSession
         {
             return;
         }
-        await client().PutStatsAsync(match.Match.Id, lines);
+        await _client().PutStatsAsync(match.Match.Id, lines);
     }
 
     /// <summary>Reports the result of the current map of the series; the match is released once the series is over.</summary>
@@ -103,7 +103,7 @@ public sealed class MatchSession
         MatchRef target = Bound ?? throw new ApiException(0, "NOT_BOUND", "no_bound");
         // The map index comes from the bound copy of the match, so a stale copy would report
         // against the wrong map; ReplaceBound keeps it current.
-        MapResultResponse result = await client().PostMapResultAsync(target.Match.Id, target.Match.CurrentIndex, score1, score2);
+        MapResultResponse result = await _client().PostMapResultAsync(target.Match.Id, target.Match.CurrentIndex, score1, score2);
         if (result.SeriesOver)
         {
             // Releases the server only if no other match was bound while the request was in
@@ -143,7 +143,7 @@ public sealed class MatchSession
         }
         // Only ready matches are searched, so a match the tournament has moved on from counts as
         // gone and null is returned.
-        foreach (Match match in await client().ListMatchesAsync(bound.Tournament.Id, "ready"))
+        foreach (Match match in await _client().ListMatchesAsync(bound.Tournament.Id, "ready"))
         {
             if (match.Id != bound.Match.Id)
             {
@@ -284,7 +284,7 @@ public sealed class MatchSession
     public async Task<ResultResponse> ReportScoreAsync(int score1, int score2)
     {
         MatchRef target = Bound ?? throw new ApiException(0, "NOT_BOUND", "no_bound");
-        ResultResponse result = await client().PostScoreAsync(target.Match.Id, score1, score2);
+        ResultResponse result = await _client().PostScoreAsync(target.Match.Id, score1, score2);
         // The server is released even if the result was already recorded, but only when no other
         // match was bound meanwhile.
         UnbindIf(target);
@@ -295,7 +295,7 @@ public sealed class MatchSession
     public async Task<ResultResponse> ReportWalkoverAsync(int winnerSlot)
     {
         MatchRef target = Bound ?? throw new ApiException(0, "NOT_BOUND", "no_bound");
-        ResultResponse result = await client().PostWalkoverAsync(target.Match.Id, winnerSlot);
+        ResultResponse result = await _client().PostWalkoverAsync(target.Match.Id, winnerSlot);
         UnbindIf(target);
         return result;
     }
