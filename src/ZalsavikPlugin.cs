@@ -305,10 +305,9 @@ public partial class ZalsavikPlugin : BasePlugin, IPluginConfig<ZalsavikConfig>
         string? tName = null;
         foreach (var team in Utilities.FindAllEntitiesByDesignerName<CCSTeam>("cs_team_manager"))
         {
-            // Team number 3 is CT and 2 is T. If an entity is absent, its score stays 0 and its
-            // name stays null.
-            if (team.TeamNum == 3) { ct = team.Score; ctName = team.ClanTeamname; }
-            else if (team.TeamNum == 2) { t = team.Score; tName = team.ClanTeamname; }
+            // If an entity is absent, its score stays 0 and its name stays null.
+            if (team.TeamNum == (int)Side.CT) { ct = team.Score; ctName = team.ClanTeamname; }
+            else if (team.TeamNum == (int)Side.T) { t = team.Score; tName = team.ClanTeamname; }
         }
         return (ct, t, ctName, tName);
     }
