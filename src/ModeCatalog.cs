@@ -10,7 +10,7 @@ public abstract record MapAction
 {
     public sealed record Keep(string Reason) : MapAction;
 
-    public sealed record Change(string Map, ModeSettings Mode) : MapAction;
+    public sealed record Change(string Map, ModeSettings? Mode) : MapAction;
 
     public sealed record Invalid(string Map) : MapAction;
 }

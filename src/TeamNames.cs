@@ -10,7 +10,7 @@ public static class TeamNames
 {
     public const int MaxLength = 32;
 
-    public static string Sanitize(string name, string fallback)
+    public static string Sanitize(string? name, string fallback)
     {
         var kept = new System.Text.StringBuilder();
         // A null name is treated as empty, so it ends in the fallback.

@@ -297,7 +297,7 @@ public partial class ZalsavikPlugin : BasePlugin, IPluginConfig<ZalsavikConfig>
         else Broadcast(message);
     }
 
-    private static (int Ct, int T, string CtName, string TName) ReadTeams()
+    private static (int Ct, int T, string? CtName, string? TName) ReadTeams()
     {
         var ct = 0;
         var t = 0;
