@@ -19,8 +19,8 @@ public sealed class ApiException(int status, string code, string message, Except
 }
 
 /// <summary>
-/// Thin HTTP client facing /api/cs2/*. The injectable <see cref="HttpMessageHandler"/> lets
-/// tests swap in a fake server instead of the real network.
+/// Thin HTTP client facing the tournament API's /tournaments and /matches. The injectable
+/// <see cref="HttpMessageHandler"/> lets tests swap in a fake server instead of the real network.
 /// </summary>
 public sealed class ApiClient
 {

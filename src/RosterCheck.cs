@@ -15,7 +15,7 @@ public sealed record RosterEntry(int Slot, string ParticipantName, string Discor
 /// </summary>
 public static class RosterCheck
 {
-    /// <summary>authentication.steamId is a 64-bit decimal string. Anything that isn't
+    /// <summary>Player.SteamId is a 64-bit decimal string. Anything that isn't
     /// a 17-digit individual Steam account ID is treated as not linked rather than
     /// thrown on.</summary>
     public static ulong? ParseSteamId(string? raw)

@@ -1,8 +1,8 @@
 namespace PelbeNex;
 
 /// <summary>
-/// Team names for tourney_team1/2_name. A team name flows into a console command
-/// (`tourney_team1_name "<name>"`), so this filter keeps only letters, digits,
+/// Team names for mp_teamname_1/2. A team name flows into a console command
+/// (`mp_teamname_1 "<name>"`), so this filter keeps only letters, digits,
 /// spaces and the characters ! ' ( ) + - . [ ] _; anything else is removed, at
 /// most 32 characters are kept, and an empty result falls back.
 /// </summary>
@@ -16,7 +16,7 @@ public static class TeamNames
         // A null name is treated as empty, so it ends in the fallback.
         foreach (var ch in name ?? "")
         {
-            // A space too: `tourney_team1_name "<name>"` is a quoted arg, so a
+            // A space too: `mp_teamname_1 "<name>"` is a quoted arg, so a
             // multi-word name has to survive.
             if (char.IsLetterOrDigit(ch) || ch is ' ' or '!' or '\'' or '(' or ')' or '+' or '-' or '.' or '[' or ']' or '_')
                 kept.Append(ch);
